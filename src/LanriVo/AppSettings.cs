@@ -134,7 +134,7 @@ namespace LanriVo
             {
                 // The settings file lives in the application folder and is named after the
                 // executable's config file.
-                return Services.SOSApplicationPath + "\\SStorage.exe.config";
+                return Services.VALSAFENApplicationPath + "\\SStorage.exe.config";
             }
         }
 
@@ -241,7 +241,7 @@ namespace LanriVo
         {
             get
             {
-                return ConfigurationType.SOS_V4;
+                return ConfigurationType.VALSAFEN_V4;
             }
         }
 

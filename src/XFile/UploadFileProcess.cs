@@ -5,20 +5,6 @@ using LanriVo;
 
 namespace XFile
 {
-    public delegate void InitializationStartEventHandler(string fileName);
-    public delegate void InitializationProgressEventHandler(string fileName, double progressValue);
-    public delegate void InitializationCompleteEventHandler(string fileName);
-
-    public delegate void TransferStartEventHandler(string fileName);
-    public delegate void TransferProgressEventHandler(string fileName, int progressValueKB, int maxValueKB, double progressSpeed);
-    public delegate void TransferCompleteEventHandler(string fileName);
-
-    public delegate void FinalizationStartEventHandler(string fileName);
-    public delegate void FinalizationProgressEventHandler(string fileName, double progressValue);
-    public delegate void FinalizationCompleteEventHandler(string fileName);
-
-    public delegate void UploadReconnectEventHandler(string fileName, int reconnectAttempt, int remainTime);
-
 	public class UploadFileProcess
     {
         public string FileName 

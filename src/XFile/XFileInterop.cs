@@ -68,21 +68,6 @@ namespace XFile
 
 	#endregion
 
-	#region Delegates
-
-	public delegate void UploadStartEventHandler(string fileName);
-	public delegate void InitializationStartEventHandler(string fileName);
-	public delegate void InitializationProgressEventHandler(string fileName, double progress);
-	public delegate void InitializationCompleteEventHandler(string fileName);
-	public delegate void TransferStartEventHandler(string fileName);
-	public delegate void TransferProgressEventHandler(string fileName, int transferredKB, int fileSizeKB, double transferSpeedKbs);
-	public delegate void TransferCompleteEventHandler(string fileName);
-	public delegate void UploadCompleteEventHandler(string fileName, UploadResult result);
-	public delegate void UploadReconnectEventHandler(string fileName, int reconnectAttempt, int sleepInterval);
-	public delegate void UploadErrorEventHandler(string fileName, UploadError errorCode, int serverExceptionId, string message);
-
-	#endregion
-
 	#region Enums
 
 	/// <summary>
