@@ -28,6 +28,7 @@ public class LanriVoTests
         finally
         {
             AppDomain.Unload(domain);
+            Directory.Delete(dir, true);
         }
     }
 
