@@ -11,7 +11,7 @@ public class LanriVoTests
     /// its own runs in a new AppDomain whose folder holds LanriVo.dll, this assembly and the given
     /// SStorage.exe.config; the job hands its result back with SetData("result").
     /// </summary>
-    internal static string RunWithSettings(string settings, CrossAppDomainDelegate job)
+    private static string RunWithSettings(string settings, CrossAppDomainDelegate job)
     {
         string from = Path.GetDirectoryName(typeof(LanriVoTests).Assembly.Location);
         string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
