@@ -56,24 +56,16 @@ public class LanriVoTests
         Assert.Equal("fr|fr-FR", result);
     }
 
-    [Fact]
-    public void ServerOverrideRedirectsOnlyMappedAddresses()
+    [Theory]
+    [InlineData("", "http://backup/|http://other/")]
+    [InlineData(" enable='False'", "http://main/|http://other/")]
+    public void ServerOverrideRedirectsOnlyMappedAddressesWhileOn(string enable, string expected)
     {
         string result = RunWithSettings(
-            "<appSettings /><ForceUseBackupServerOverride><server fromServer='http://main/' toServer='http://backup/' />" +
+            "<appSettings /><ForceUseBackupServerOverride" + enable + "><server fromServer='http://main/' toServer='http://backup/' />" +
             "</ForceUseBackupServerOverride>",
             () => Result(AppSettings.GetServerOverride("http://main/"), AppSettings.GetServerOverride("http://other/")));
-        Assert.Equal("http://backup/|http://other/", result);
-    }
-
-    [Fact]
-    public void ServerOverrideSwitchedOffLeavesAddresses()
-    {
-        string result = RunWithSettings(
-            "<appSettings /><ForceUseBackupServerOverride enable='False'><server fromServer='http://main/' toServer='http://backup/' />" +
-            "</ForceUseBackupServerOverride>",
-            () => Result(AppSettings.GetServerOverride("http://main/")));
-        Assert.Equal("http://main/", result);
+        Assert.Equal(expected, result);
     }
 
     [Fact]

@@ -59,10 +59,15 @@ public class UploadTests : IDisposable
         return _server.FilePath("bob", "docs", localFile);
     }
 
-    private void PutOnServer(string localFile, byte[] bytes)
+    /// <summary>Puts the bytes on the server as its copy of the file, one of them changed unless
+    /// sameBytes, then uploads the file over them.</summary>
+    private void UploadOver(string localFile, byte[] held, bool sameBytes)
     {
+        if (!sameBytes)
+            held[100]++;
         Directory.CreateDirectory(Path.GetDirectoryName(ServerCopy(localFile)));
-        File.WriteAllBytes(ServerCopy(localFile), bytes);
+        File.WriteAllBytes(ServerCopy(localFile), held);
+        Finish(StartUpload(localFile, 16));
     }
 
     private void Record(string name, string fileName, params object[] args)
@@ -156,12 +161,7 @@ public class UploadTests : IDisposable
     public void FileOfTheSameSizeOnTheServer(bool sameBytes, string outcome)
     {
         string file = LocalFile("a.bin", 50000);
-        byte[] held = File.ReadAllBytes(file);
-        if (!sameBytes)
-            held[100]++;
-        PutOnServer(file, held);
-        XFile.XFile xfile = StartUpload(file, 16);
-        Finish(xfile);
+        UploadOver(file, File.ReadAllBytes(file), sameBytes);
 
         Assert.Equal(outcome, Events("Upload").Last());
         Assert.Empty(Events("TransferStart"));
@@ -173,12 +173,7 @@ public class UploadTests : IDisposable
     public void ResumesAfterTheFirstPartOnTheServer(bool sameBytes, string outcome)
     {
         string file = LocalFile("a.bin", 100000);
-        byte[] held = File.ReadAllBytes(file).Take(30000).ToArray();
-        if (!sameBytes)
-            held[100]++;
-        PutOnServer(file, held);
-        XFile.XFile xfile = StartUpload(file, 16);
-        Finish(xfile);
+        UploadOver(file, File.ReadAllBytes(file).Take(30000).ToArray(), sameBytes);
 
         Assert.Equal(outcome, Events("Upload").Last());
         if (sameBytes)
