@@ -238,19 +238,63 @@ public class UploadTests : IDisposable
         Assert.Contains("UploadError a.bin IncorrectUsage 0 Upload is in process", Events());
     }
 
-    [Fact]
-    public void ReconnectsThenReportsTheError()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void ReconnectsThenReportsTheError(bool partsFail)
     {
         string file = LocalFile("a.bin", 1000);
         XFile.XFile xfile = NewXFile();
         xfile.UploadUrl = "http://127.0.0.1:" + FreePort() + "/";
         xfile.ReconnectAttempts = 2;
-        xfile.ReconnectInterval = 0;
-        xfile.StartUploadFile(file, 16);
-        Finish(xfile);
+        xfile.ReconnectInterval = 1;
+        // With partsFail a server answers each file request and fails each part it is sent.
+        HttpListener listener = new HttpListener();
+        listener.Prefixes.Add(xfile.UploadUrl);
+        if (partsFail)
+            listener.Start();
+        new Thread(() =>
+        {
+            try
+            {
+                while (true)
+                {
+                    HttpListenerContext context = listener.GetContext();
+                    context.Response.StatusCode = context.Request.Headers["Upload"] == "1" ? 500 : 200;
+                    context.Response.AddHeader("Status", "true");
+                    context.Response.Close();
+                }
+            }
+            catch (Exception) { }
+        }) { IsBackground = true }.Start();
+        try
+        {
+            xfile.StartUploadFile(file, 16);
+            Finish(xfile);
+        }
+        finally
+        {
+            listener.Close();
+        }
 
-        Assert.Equal(new[] { "UploadReconnect a.bin 0 0", "UploadReconnect a.bin 1 0" }, Events("UploadReconnect"));
+        Assert.Equal(new[] { "UploadReconnect a.bin 0 1", "UploadReconnect a.bin 1 1" }, Events("UploadReconnect"));
         Assert.StartsWith("UploadError a.bin General 0 Upload file failed.", Events("Upload").Last());
+    }
+
+    [Fact]
+    public void UploadProcessRunsWithoutHandlers()
+    {
+        string first = LocalFile("a.bin", 10000), second = LocalFile("b.bin", 10000);
+        UploadProcess process = new UploadProcess();
+        process.Server.ServerUrl = _url;
+        process.UserName = "bob";
+        process.ServerPath = "docs";
+        process.UploadLimitKbs = 160;
+        process.Start(new[] { first, second }, new[] { 8, 8 });
+        process.Start(first, 8);
+        Until(() => !process.IsActive);
+        Assert.Equal(File.ReadAllBytes(first), File.ReadAllBytes(ServerCopy(first)));
+        Assert.Equal(File.ReadAllBytes(second), File.ReadAllBytes(ServerCopy(second)));
     }
 
     [Fact]
@@ -271,6 +315,7 @@ public class UploadTests : IDisposable
         string file = Path.Combine(_folder, "check.txt");
         File.WriteAllText(file, "123456789", Encoding.ASCII);
         Assert.Equal("cbf43926", new CRC32().GetCheckSum(file, 9));
+        Assert.Equal("cbf43926", new CRC32().GetCheckSum(file, 20));
         Assert.Equal(GUIDManager.GetGUID(), GUIDManager.GetGUID());
     }
 }

@@ -34,15 +34,15 @@ namespace XFile
             try
             {
                 // The lookup table is static and built once per process. The check is not locked,
-                // so two threads constructing at the same time may both build it, which only
-                // repeats the work.
+                // so two threads constructing at the same time may both build it; each fills its
+                // own array before publishing it, which only repeats the work.
                 if( !_isCrcTableInitialized )
                 {
                     // Reflected standard CRC-32 polynomial. Each table entry is its byte index
                     // shifted right through eight steps, XORing the polynomial whenever a 1 bit
                     // falls out.
                     UInt32 Polynomial = 0xEDB88320;
-                    _crcTable = new UInt32[256];
+                    UInt32[] crcTable = new UInt32[256];
                     for (UInt32 key = 0; key < 256; key++)
                     {
                         UInt32 value = key;
@@ -57,8 +57,9 @@ namespace XFile
                                 value >>= 1;
                             }
                         }
-                        _crcTable[key] = value;
+                        crcTable[key] = value;
                     }
+                    _crcTable = crcTable;
                     _isCrcTableInitialized = true;
                 }
 
@@ -103,19 +104,18 @@ namespace XFile
                     try
                     {
                         // Fires before each block and once more when the count reaches
-                        // filePartSize, so listeners always see the total at the end; a part size
-                        // of 0 fires once with (0, 0).
+                        // filePartSize, so listeners see the total at the end unless the file is
+                        // shorter; a part size of 0 fires once with (0, 0).
                         if( OnProgress != null ) OnProgress( totalProcessedData, filePartSize );
 
                         if( totalProcessedData >= filePartSize ) break;
 
                         int currentProcessedData = (bufferSize < filePartSize - totalProcessedData ) ? bufferSize : (int)(filePartSize - totalProcessedData);
 
-                        // The number of bytes actually read is ignored. If the file is shorter
-                        // than filePartSize, the remainder of the buffer from an earlier read is
-                        // hashed, and at end of file the loop still ends because the count goes up
-                        // by the requested amount.
-                        file.Read( buffer, 0, currentProcessedData );
+                        // Only the bytes actually read are hashed. If the file is shorter than
+                        // filePartSize, the loop ends at end of file with the CRC of the whole file.
+                        currentProcessedData = file.Read( buffer, 0, currentProcessedData );
+                        if( currentProcessedData == 0 ) break;
 
                         for( int i = 0; i < currentProcessedData; ++i )
                         {
@@ -162,11 +162,8 @@ namespace XFile
                     return result;
                 }
 
-                // If Update throws, the stream is not closed here and stays open until it is
-                // finalized.
-                FileStream fileStream = File.OpenRead( filePath );
-                result = Update( fileStream, filePartSize );
-                fileStream.Close();
+                using( FileStream fileStream = File.OpenRead( filePath ) )
+                    result = Update( fileStream, filePartSize );
 
                 return result;
             }

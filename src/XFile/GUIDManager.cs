@@ -63,6 +63,7 @@ namespace XFile
                 {
                     // A value stored as something other than text is converted with ToString.
                     guid = rKey.GetValue( _registryStorageValueName, string.Empty ).ToString();
+                    rKey.Close();
                 }
                 else
                 {
@@ -99,15 +100,17 @@ namespace XFile
                 if( rkeyManage == null )
                 {
                     // need to create key in registry
-                    Registry.CurrentUser.CreateSubKey( _registryStorage );
+                    Registry.CurrentUser.CreateSubKey( _registryStorage ).Close();
                     rkeyManage = Registry.CurrentUser.OpenSubKey( _registryStorage, true );
                 }
                 rkeyManage.SetValue( _registryStorageValueName, guid );
+                rkeyManage.Close();
             }
             catch( Exception ex )
             {
                 string message = "GUID detection initialization failed on the stage of saving GUID into registry";
                 SysLog.LogError( ex, message );
+                throw;
             }
         }
 	}

@@ -58,9 +58,8 @@ namespace XFile
                     IWebProxy proxy;
                     proxy = new WebProxy(_server.Trim(), _port);
 
-                    // The User setter accepts null, in which case this throws; an empty user name
-                    // means no credentials.
-                    if( _user.Length != 0 )
+                    // A null or empty user name means no credentials.
+                    if( _user != null && _user.Length != 0 )
                     {
                         NetworkCredential credentials = new NetworkCredential( _user, _password );
                         proxy.Credentials = credentials;

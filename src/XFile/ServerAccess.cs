@@ -161,20 +161,20 @@ namespace XFile
                 // preparing to data sending
                 SysLog.Trace(SysLog.Type.XFile, "Write data into UploadFilePart HTTP request: " + "ClientFileInfo: " + clientFileInfo + ". ServerFileInfo: " + serverFileInfo );
                 step = "writeing data into request";
-                // If anything below throws, the file stream is left open.
-                FileStream fileStream = File.OpenRead( clientFileInfo.FileName );
-                Stream networkStream = webRequest.GetRequestStream();
+                using( FileStream fileStream = File.OpenRead( clientFileInfo.FileName ) )
+                using( Stream networkStream = webRequest.GetRequestStream() )
+                {
+                    // Resume point: the bytes the server already holds are skipped.
+                    fileStream.Seek( serverFileInfo.Size, SeekOrigin.Begin );
 
-                // Resume point: the bytes the server already holds are skipped.
-                fileStream.Seek( serverFileInfo.Size, SeekOrigin.Begin );
+                    byte[] buffer = new byte[ filePartSize ];
+                    fileStream.Read( buffer, 0, filePartSize );
 
-                byte[] buffer = new byte[ filePartSize ];
-                fileStream.Read( buffer, 0, filePartSize );
+                    fileStream.Close();
 
-                fileStream.Close();
-
-                networkStream.Write( buffer, 0, buffer.Length );
-                networkStream.Close();
+                    networkStream.Write( buffer, 0, buffer.Length );
+                    networkStream.Close();
+                }
 
                 // getting response from server
                 SysLog.Trace(SysLog.Type.XFile, "Send UploadFilePart HTTP request: " + "ClientFileInfo: " + clientFileInfo + ". ServerFileInfo: " + serverFileInfo );
@@ -200,6 +200,7 @@ namespace XFile
                 // smaller size raises an error rather than letting the caller loop forever.
                 if( serverFileSize <= serverFileInfo.Size )
                 {
+                    webResponse.Close();
                     throw new ApplicationException( "Upload does not occur for some reason!" );
                 }
                 serverFileInfo.Size = serverFileSize;
@@ -331,6 +332,7 @@ namespace XFile
             {
                 string error = this.EncodingFromBase64( webResponse.Headers["Error"] );
                 int exceptionTypeId = IntParse( webResponse.Headers["ExceptionId"] );
+                webResponse.Close();
                 throw new XFileException( error, UploadError.Server, exceptionTypeId );   
             }
 
@@ -348,6 +350,7 @@ namespace XFile
             
             error2 += body;
 
+            webResponse.Close();
             throw new ApplicationException( error2 );
         }
     }

@@ -98,9 +98,10 @@ namespace XFile
                 if (initResult != UploadResult.Cancelled)
                     return initResult;
 
-                // Once initialization has reached the server, the reconnect count starts again, so
-                // the attempt limit only counts failures in a row.
-                reconnectAttempt = 0;
+                // The reconnect count starts again only if the server's copy grew since the last
+                // transfer began, so the attempt limit counts failures in a row without progress.
+                if (_serverFileInfo.Size > _uploadStartSizeB)
+                    reconnectAttempt = 0;
 
                 // The full-file checksum is started in the background while the transfer runs, and
                 // Finalize waits for it. On a retry it is not started again because a calculator
@@ -139,13 +140,14 @@ namespace XFile
 
                 // Only network failures are retried. ApplicationExceptions from checksum or size
                 // mismatches are thrown straight to the caller. Each retry blocks the thread for
-                // ReconnectInterval seconds and recurses, so the recursion depth is bounded by
-                // ReconnectAttempts.
+                // ReconnectInterval seconds and recurses, so ReconnectAttempts bounds the retries
+                // in a row without progress.
                 if (reconnectAttempt < _uploadProcess.ReconnectAttempts)
                 {
                     int reconnectInterval = _uploadProcess.ReconnectInterval;
                 
-                    OnUploadReconnect(_clientFileInfo.FileName, reconnectAttempt, reconnectInterval);
+                    if (OnUploadReconnect != null)
+                        OnUploadReconnect(_clientFileInfo.FileName, reconnectAttempt, reconnectInterval);
                     
                     System.Threading.Thread.Sleep(reconnectInterval * 1000);
                 
@@ -164,7 +166,8 @@ namespace XFile
         {
             try
             {
-                OnInitializationStart(_clientFileInfo.FileName);
+                if (OnInitializationStart != null)
+                    OnInitializationStart(_clientFileInfo.FileName);
 
                 SysLog.Trace(SysLog.Type.XFile, "Start to get server file info: ClientFileInfo: " + _clientFileInfo.ToString());
                 _serverFileInfo = _uploadProcess.Server.GetServerFileInfo(this._clientFileInfo);
@@ -246,7 +249,8 @@ namespace XFile
             }
             finally
             {
-                OnInitializationComplete(_clientFileInfo.FileName);
+                if (OnInitializationComplete != null)
+                    OnInitializationComplete(_clientFileInfo.FileName);
             }
         }
 
@@ -258,7 +262,8 @@ namespace XFile
         {
             try
             {
-                OnTransferStart(_clientFileInfo.FileName);
+                if (OnTransferStart != null)
+                    OnTransferStart(_clientFileInfo.FileName);
 
                 lock (this)
                 {
@@ -268,7 +273,8 @@ namespace XFile
                     _lastCalculatedTime = _uploadStartTime = DateTime.Now;
                 }
                 
-                OnTransferProgress(_clientFileInfo.FileName, (int)(_uploadStartSizeB / 1024), (int)(_clientFileInfo.Size / 1024), _lastCalculatedSpeed);
+                if (OnTransferProgress != null)
+                    OnTransferProgress(_clientFileInfo.FileName, (int)(_uploadStartSizeB / 1024), (int)(_clientFileInfo.Size / 1024), _lastCalculatedSpeed);
 
                 _progressTimer.Start();
 
@@ -310,11 +316,12 @@ namespace XFile
                         _lastCalculatedSpeed = uploadSpeed; 
                     }
 
-                    OnTransferProgress(
-                        this._clientFileInfo.FileName, 
-                        (int)(_lastCalculatedSizeB / 1024),
-                        (int)(this._clientFileInfo.Size / 1024), 
-                        _lastCalculatedSpeed);
+                    if (OnTransferProgress != null)
+                        OnTransferProgress(
+                            this._clientFileInfo.FileName, 
+                            (int)(_lastCalculatedSizeB / 1024),
+                            (int)(this._clientFileInfo.Size / 1024), 
+                            _lastCalculatedSpeed);
                 }
             }
             catch (System.Net.WebException webException)
@@ -339,7 +346,8 @@ namespace XFile
             {
                 _progressTimer.Stop();
 
-                OnTransferComplete(_clientFileInfo.FileName);
+                if (OnTransferComplete != null)
+                    OnTransferComplete(_clientFileInfo.FileName);
             }
         }
 
@@ -351,7 +359,8 @@ namespace XFile
         {
             try
             {
-                OnFinalizationStart(_clientFileInfo.FileName);
+                if (OnFinalizationStart != null)
+                    OnFinalizationStart(_clientFileInfo.FileName);
 
                 // The handler is attached after the transfer, so progress reports only the
                 // remaining part of the background checksum.
@@ -396,7 +405,8 @@ namespace XFile
             }
             finally
             {
-                OnFinalizationComplete(_clientFileInfo.FileName);
+                if (OnFinalizationComplete != null)
+                    OnFinalizationComplete(_clientFileInfo.FileName);
             }
         }
 
@@ -455,7 +465,8 @@ namespace XFile
                 progressSpeed = _lastCalculatedSpeed;
             }
 
-            OnTransferProgress(this._clientFileInfo.FileName, (int)(progressValueKB / 1024), (int)(this._clientFileInfo.Size / 1024), progressSpeed);
+            if (OnTransferProgress != null)
+                OnTransferProgress(this._clientFileInfo.FileName, (int)(progressValueKB / 1024), (int)(this._clientFileInfo.Size / 1024), progressSpeed);
         }
 
         private double GetUploadSpeed(long actualSize)
@@ -499,12 +510,14 @@ namespace XFile
         private void OnInitChecksumProgress(long calculatedSize, long fullSize)
         {
             // Reports a fraction from 0 to 1. A zero fullSize gives NaN.
-            OnInitializationProgress(this.FileName, (double)calculatedSize / (double)fullSize);
+            if (OnInitializationProgress != null)
+                OnInitializationProgress(this.FileName, (double)calculatedSize / (double)fullSize);
         }
 
         private void OnFinalChecksumProgress(long calculatedSize, long fullSize)
         {
-            OnFinalizationProgress(this.FileName, (double)calculatedSize / (double)fullSize);
+            if (OnFinalizationProgress != null)
+                OnFinalizationProgress(this.FileName, (double)calculatedSize / (double)fullSize);
         }
 
         #endregion

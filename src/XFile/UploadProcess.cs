@@ -143,7 +143,8 @@ namespace XFile
 		{
 			if (IsActive)
 			{
-				OnUploadError(fileName, UploadError.IncorrectUsage, 0, "Upload is in process");
+				if (OnUploadError != null)
+					OnUploadError(fileName, UploadError.IncorrectUsage, 0, "Upload is in process");
 				return;
 			}
 			// Clears the previous run's list first, so its file processes lose their handlers and
@@ -160,7 +161,8 @@ namespace XFile
 		{
 			if (IsActive)
 			{
-				OnUploadError("", UploadError.IncorrectUsage, 0, "Upload is in process");
+				if (OnUploadError != null)
+					OnUploadError("", UploadError.IncorrectUsage, 0, "Upload is in process");
 				return;
 			}
 
@@ -180,7 +182,8 @@ namespace XFile
 			{
 				string message = "Can't add files to upload list.";
 				SysLog.LogError(e, message);
-				OnUploadError("", UploadError.General, 0, message + " " + e.Message);
+				if (OnUploadError != null)
+					OnUploadError("", UploadError.General, 0, message + " " + e.Message);
 			}
 			// Runs even if adding stopped partway, so the files added before the failure are still
 			// uploaded.
@@ -223,7 +226,8 @@ namespace XFile
 			{
 				string message = "Can't add file " + fileName + " to upload list.";
 				SysLog.LogError(e, message);
-				OnUploadError(fileName, UploadError.General, 0, message + " " + e.Message);
+				if (OnUploadError != null)
+					OnUploadError(fileName, UploadError.General, 0, message + " " + e.Message);
 			}
 		}
 
@@ -272,7 +276,8 @@ namespace XFile
 			{
 				string message = "Can't start upload thread.";
 				SysLog.LogError(e, message);
-				OnUploadError("", UploadError.General, 0, message + " " + e.Message);
+				if (OnUploadError != null)
+					OnUploadError("", UploadError.General, 0, message + " " + e.Message);
 			}
 		}
 
@@ -295,7 +300,8 @@ namespace XFile
 			{
 				string message = "Can't abort upload thread.";
 				SysLog.LogError(e, message);
-				OnUploadError("", UploadError.General, 0, message + " " + e.Message);
+				if (OnUploadError != null)
+					OnUploadError("", UploadError.General, 0, message + " " + e.Message);
 			}
 		}
 
@@ -317,7 +323,8 @@ namespace XFile
 			{
 				string message = "Can't pause upload thread.";
 				SysLog.LogError(e, message);
-				OnUploadError("", UploadError.General, 0, message + " " + e.Message);
+				if (OnUploadError != null)
+					OnUploadError("", UploadError.General, 0, message + " " + e.Message);
 			}
 		}
 
@@ -340,7 +347,8 @@ namespace XFile
 			{
 				string message = "Can't resume upload thread.";
 				SysLog.LogError(e, message);
-				OnUploadError("", UploadError.General, 0, message + " " + e.Message);
+				if (OnUploadError != null)
+					OnUploadError("", UploadError.General, 0, message + " " + e.Message);
 			}
 		}
 
@@ -362,11 +370,13 @@ namespace XFile
 					}
 					curFileName = process.FileName;
 					// fire beginning event
-					OnUploadStart(curFileName);
+					if (OnUploadStart != null)
+						OnUploadStart(curFileName);
 					// upload file
 					UploadResult result = process.Upload(0);
 					// fire completion event
-					OnUploadComplete(curFileName, result);
+					if (OnUploadComplete != null)
+						OnUploadComplete(curFileName, result);
 				}
 
 				SysLog.Trace(SysLog.Type.XFile, "Finish upload thread");
@@ -375,13 +385,15 @@ namespace XFile
 			{
 				string message = "Error during " + curFileName + " file upload.";
 				SysLog.LogError(xe, message);
-				OnUploadError(curFileName, xe.ErrorCode, xe.ExceptionId, xe.Message);
+				if (OnUploadError != null)
+					OnUploadError(curFileName, xe.ErrorCode, xe.ExceptionId, xe.Message);
 			}
 			catch (Exception e)
 			{
 				string message = "Error during " + curFileName + " file upload.";
 				SysLog.LogError(e, message);
-				OnUploadError(curFileName, UploadError.General, 0, e.Message);
+				if (OnUploadError != null)
+					OnUploadError(curFileName, UploadError.General, 0, e.Message);
 			}
 			finally
 			{
