@@ -87,6 +87,7 @@ namespace LanriVo
                     // throws NullReferenceException, which the last catch turns into an empty
                     // string.
                     object version = valsafenKey.GetValue("Version");
+                    valsafenKey.Close();
                     // The cast throws InvalidCastException if Version is stored as a non-string
                     // type; no catch below handles that, so it reaches the caller.
                     return (string)version;

@@ -163,41 +163,45 @@ namespace LanriVo
 
             // Each missing registry level returns a readable error line rather than throwing, so
             // system info logging continues.
-            RegistryKey key = Registry.ClassesRoot.OpenSubKey(@"CLSID\{" + guid.ToString() + "}");
-            if (key == null)
+            using (RegistryKey key = Registry.ClassesRoot.OpenSubKey(@"CLSID\{" + guid.ToString() + "}"))
             {
-                return strError + "Guid Not find in register.";
-            }
+                if (key == null)
+                {
+                    return strError + "Guid Not find in register.";
+                }
 
-            RegistryKey serverKey = key.OpenSubKey(@"InprocServer32");
-            if (serverKey == null)
-            {
-                return strError + "InprocServer32 Not find in register.";
-            }
+                using (RegistryKey serverKey = key.OpenSubKey(@"InprocServer32"))
+                {
+                    if (serverKey == null)
+                    {
+                        return strError + "InprocServer32 Not find in register.";
+                    }
 
-            // An empty value name reads the key's (default) value.
-            string filePath = serverKey.GetValue("") as string;
-            if (filePath == null)
-            {
-                return strError + "Not (default) find InprocServer32 key.";
-            }
+                    // An empty value name reads the key's (default) value.
+                    string filePath = serverKey.GetValue("") as string;
+                    if (filePath == null)
+                    {
+                        return strError + "Not (default) find InprocServer32 key.";
+                    }
 
-            FileInfo fi = new FileInfo(filePath);
-            if (!fi.Exists)
-            {
-                return string.Format("{0}File {1} not exist.", strError, fi.FullName);
-            }
+                    FileInfo fi = new FileInfo(filePath);
+                    if (!fi.Exists)
+                    {
+                        return string.Format("{0}File {1} not exist.", strError, fi.FullName);
+                    }
 
-            FileVersionInfo fvi = FileVersionInfo.GetVersionInfo(fi.FullName);
-            // Class name from the CLSID key's default value; it is optional, so the line is
-            // shorter without it.
-            string coreName = key.GetValue("") as string;
-            if (coreName != null)
-            {
-                return string.Format("{0} {1} {2} {3}", guid, coreName, filePath, fvi.FileVersion);
-            }
+                    FileVersionInfo fvi = FileVersionInfo.GetVersionInfo(fi.FullName);
+                    // Class name from the CLSID key's default value; it is optional, so the line is
+                    // shorter without it.
+                    string coreName = key.GetValue("") as string;
+                    if (coreName != null)
+                    {
+                        return string.Format("{0} {1} {2} {3}", guid, coreName, filePath, fvi.FileVersion);
+                    }
 
-            return string.Format("{0} {1} {2}", guid, filePath, fvi.FileVersion);
+                    return string.Format("{0} {1} {2}", guid, filePath, fvi.FileVersion);
+                }
+            }
         }
         
         /// <summary>
@@ -234,7 +238,8 @@ namespace LanriVo
                     }
                    
                     sb.Append(" ");
-                    sb.Append(item.Location);
+                    // A dynamic assembly has no file, and its Location throws.
+                    sb.Append(item.IsDynamic ? string.Empty : item.Location);
                     sb.Append(" ");
                     sb.Append(item.ToString());
 
@@ -284,14 +289,21 @@ namespace LanriVo
             }
 
             // Same lock as every other write, so lines from different threads are never
-            // interleaved inside one file write.
-            lock (_WriteTraceSection)
+            // interleaved inside one file write. A write error goes to LogError, as above.
+            try
             {
-                using (StreamWriter sw = new StreamWriter(_LogFileName, true))
+                lock (_WriteTraceSection)
                 {
-                    sw.WriteLine(sb.ToString());
-                    sw.Close();
+                    using (StreamWriter sw = new StreamWriter(_LogFileName, true))
+                    {
+                        sw.WriteLine(sb.ToString());
+                        sw.Close();
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                SysLog.LogError(ex, "Syslog.LogSystemInfo");
             }
         }
 
@@ -323,7 +335,7 @@ namespace LanriVo
 
                 // Newlines are flattened so the message stays on the header line; the stack trace
                 // follows on its own lines.
-                strLog += msg.Replace("\n", " ").Replace(Environment.NewLine, " ") + Environment.NewLine;
+                strLog += msg.Replace("\r\n", " ").Replace("\n", " ") + Environment.NewLine;
 
                 if (ex != null)
                 {
