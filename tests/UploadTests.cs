@@ -252,21 +252,23 @@ public class UploadTests : IDisposable
         HttpListener listener = new HttpListener();
         listener.Prefixes.Add(xfile.UploadUrl);
         if (partsFail)
-            listener.Start();
-        new Thread(() =>
         {
-            try
+            listener.Start();
+            new Thread(() =>
             {
-                while (true)
+                try
                 {
-                    HttpListenerContext context = listener.GetContext();
-                    context.Response.StatusCode = context.Request.Headers["Upload"] == "1" ? 500 : 200;
-                    context.Response.AddHeader("Status", "true");
-                    context.Response.Close();
+                    while (true)
+                    {
+                        HttpListenerContext context = listener.GetContext();
+                        context.Response.StatusCode = context.Request.Headers["Upload"] == "1" ? 500 : 200;
+                        context.Response.AddHeader("Status", "true");
+                        context.Response.Close();
+                    }
                 }
-            }
-            catch (Exception) { }
-        }) { IsBackground = true }.Start();
+                catch (Exception) { } // the listener was closed
+            }) { IsBackground = true }.Start();
+        }
         try
         {
             xfile.StartUploadFile(file, 16);
