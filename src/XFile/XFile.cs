@@ -286,8 +286,7 @@ namespace XFile
 			}
 			catch (Exception e)
 			{
-				string message = "OnUploadStartInternal exception.";
-				SysLog.LogError(e, message);
+				SysLog.LogError(e, "OnUploadStartInternal exception.");
 			}
 		}
 
@@ -300,8 +299,7 @@ namespace XFile
 			}
 			catch (Exception e)
 			{
-				string message = "OnInitializationStartInternal exception.";
-				SysLog.LogError(e, message);
+				SysLog.LogError(e, "OnInitializationStartInternal exception.");
 			}
 		}
 
@@ -314,8 +312,7 @@ namespace XFile
 			}
 			catch (Exception e)
 			{
-				string message = "OnInitializationProgressInternal exception.";
-				SysLog.LogError(e, message);
+				SysLog.LogError(e, "OnInitializationProgressInternal exception.");
 			}
 		}
 
@@ -328,8 +325,7 @@ namespace XFile
 			}
 			catch (Exception e)
 			{
-				string message = "OnInitializationCompleteInternal exception.";
-				SysLog.LogError(e, message);
+				SysLog.LogError(e, "OnInitializationCompleteInternal exception.");
 			}
 		}
 
@@ -342,8 +338,7 @@ namespace XFile
 			}
 			catch (Exception e)
 			{
-				string message = "OnTransferStartInternal exception.";
-				SysLog.LogError(e, message);
+				SysLog.LogError(e, "OnTransferStartInternal exception.");
 			}
 		}
 
@@ -356,8 +351,7 @@ namespace XFile
 			}
 			catch (Exception e)
 			{
-				string message = "OnTransferProgressInternal exception.";
-				SysLog.LogError(e, message);
+				SysLog.LogError(e, "OnTransferProgressInternal exception.");
 			}
 		}
 
@@ -370,8 +364,7 @@ namespace XFile
 			}
 			catch (Exception e)
 			{
-				string message = "OnTransferCompleteInternal exception.";
-				SysLog.LogError(e, message);
+				SysLog.LogError(e, "OnTransferCompleteInternal exception.");
 			}
 		}
 
@@ -384,8 +377,7 @@ namespace XFile
 			}
 			catch (Exception e)
 			{
-				string message = "OnFinalizationStartInternal exception.";
-				SysLog.LogError(e, message);
+				SysLog.LogError(e, "OnFinalizationStartInternal exception.");
 			}
 		}
 
@@ -398,8 +390,7 @@ namespace XFile
 			}
 			catch (Exception e)
 			{
-				string message = "OnFinalizationProgressInternal exception.";
-				SysLog.LogError(e, message);
+				SysLog.LogError(e, "OnFinalizationProgressInternal exception.");
 			}
 		}
 
@@ -412,8 +403,7 @@ namespace XFile
 			}
 			catch (Exception e)
 			{
-				string message = "OnFinalizationCompleteInternal exception.";
-				SysLog.LogError(e, message);
+				SysLog.LogError(e, "OnFinalizationCompleteInternal exception.");
 			}
 		}
 
@@ -426,8 +416,7 @@ namespace XFile
 			}
 			catch (Exception e)
 			{
-				string message = "OnUploadCompleteInternal exception.";
-				SysLog.LogError(e, message);
+				SysLog.LogError(e, "OnUploadCompleteInternal exception.");
 			}
 		}
 
@@ -440,15 +429,10 @@ namespace XFile
 			}
 			catch (Exception e)
 			{
-				string message = "OnUploadReconnectInternal exception.";
-				SysLog.LogError(e, message);
+				SysLog.LogError(e, "OnUploadReconnectInternal exception.");
 			}
 		}
 		
-		/// <summary>
-		/// The outer parameter is already named message, so the log text uses a separate local
-		/// name.
-		/// </summary>
 		private void OnUploadErrorInternal(string fileName, UploadError errorCode, int serverExceptionId, string message)
 		{
 			try
@@ -458,8 +442,7 @@ namespace XFile
 			}
 			catch (Exception e)
 			{
-				string message2 = "OnUploadErrorInternal exception.";
-				SysLog.LogError(e, message2);
+				SysLog.LogError(e, "OnUploadErrorInternal exception.");
 			}
 		}
 	}
