@@ -214,10 +214,10 @@ namespace XFile
                     checksumCalculator.StartCalculateChecksum(_clientFileInfo.FileName, _serverFileInfo.Size);
                     checksumCalculator.OnProgress += new ChecksumProgressEventHandler(OnInitChecksumProgress);                        
                     checksumCalculator.StartHandleProgressEvent();
-                    string clientPartCheksum = checksumCalculator.GetChecksum();
+                    string clientPartChecksum = checksumCalculator.GetChecksum();
                     checksumCalculator.OnProgress -= new ChecksumProgressEventHandler(OnInitChecksumProgress);
 
-                    if (clientPartCheksum != _serverFileInfo.CheckSum)
+                    if (clientPartChecksum != _serverFileInfo.CheckSum)
                     {
                         throw new ApplicationException("The same file already exists on server with less size, but server file's checksum is not equal to client file corresponding part's checksum");
                     }
@@ -304,7 +304,7 @@ namespace XFile
                         
                         System.Threading.Thread.Sleep(advance);
 
-                        uploadSpeed = (double)_uploadProcess.UploadLimitKbs;
+                        uploadSpeed = _uploadProcess.UploadLimitKbs;
                     }
                     
                     // Shares the latest size, time and speed with the timer callback, which runs
@@ -441,7 +441,7 @@ namespace XFile
 
         private void OnProgressTimerElapsed(object sender, ElapsedEventArgs args)
         {
-            long progressValueKB;
+            long progressValueB;
             double progressSpeed;
 
             lock (this)
@@ -451,22 +451,21 @@ namespace XFile
                 // Estimates bytes sent since the last completed part by extrapolating at half the
                 // last speed: kbit/s / 8 gives bytes per millisecond at 1024-byte KB, and the
                 // divide by 2 undercounts. For example, 800 kbit/s over 500 ms gives 800 / 2 * 500
-                // / 8 = 25000. Despite the KB names, these values are in bytes and are divided by
-                // 1024 only when reported.
-                progressValueKB = _lastCalculatedSizeB + (long)(_lastCalculatedSpeed / 2.0 * timeFromLastCalc.TotalMilliseconds / 8.0);
+                // / 8 = 25000 bytes, divided by 1024 only when reported.
+                progressValueB = _lastCalculatedSizeB + (long)(_lastCalculatedSpeed / 2.0 * timeFromLastCalc.TotalMilliseconds / 8.0);
                 // Caps the estimate at one part beyond the last confirmed size, so the bar never
                 // runs ahead of the part in flight.
-                long maxNotExistSizeKB = _lastCalculatedSizeB + _portionSizeB;
-                if (progressValueKB > maxNotExistSizeKB)
+                long maxNotExistSizeB = _lastCalculatedSizeB + _portionSizeB;
+                if (progressValueB > maxNotExistSizeB)
                 {
-                    progressValueKB = maxNotExistSizeKB;
+                    progressValueB = maxNotExistSizeB;
                 }
 
                 progressSpeed = _lastCalculatedSpeed;
             }
 
             if (OnTransferProgress != null)
-                OnTransferProgress(this._clientFileInfo.FileName, (int)(progressValueKB / 1024), (int)(this._clientFileInfo.Size / 1024), progressSpeed);
+                OnTransferProgress(this._clientFileInfo.FileName, (int)(progressValueB / 1024), (int)(this._clientFileInfo.Size / 1024), progressSpeed);
         }
 
         private double GetUploadSpeed(long actualSize)
