@@ -112,8 +112,7 @@ namespace XFile
             }
             catch( WebException ex )
             {
-                string message = "GetServerFileInfo failed on the stage of " + step + ".ClientFileInfo: " + clientFileInfo + ".";
-                SysLog.LogError( ex, message );
+                SysLog.LogError( ex, "GetServerFileInfo failed on the stage of " + step + ".ClientFileInfo: " + clientFileInfo + "." );
                 throw;
             }
             catch( Exception ex )
@@ -215,8 +214,7 @@ namespace XFile
             }
             catch( WebException ex )
             {
-                string message = "UploadFilePart failed on the stage of " + step + ".ClientFileInfo: " + clientFileInfo + ".";
-                SysLog.LogError( ex, message );
+                SysLog.LogError( ex, "UploadFilePart failed on the stage of " + step + ".ClientFileInfo: " + clientFileInfo + "." );
                 throw;
             }
             catch( Exception ex )
@@ -304,8 +302,7 @@ namespace XFile
         private string EncodingToBase64( string unicodeString )
         {
             byte[] vector = UTF8Encoding.UTF8.GetBytes( unicodeString );
-            string base64String = Convert.ToBase64String( vector );
-            return base64String;
+            return Convert.ToBase64String( vector );
         }
         
         /// <summary>
@@ -316,8 +313,7 @@ namespace XFile
         private string EncodingFromBase64( string base64String )
         {
             byte[] vector = Convert.FromBase64String( base64String );
-            string unicodeString = UTF8Encoding.UTF8.GetString( vector );
-            return unicodeString;
+            return UTF8Encoding.UTF8.GetString( vector );
         }
 
         /// <summary>
@@ -330,10 +326,10 @@ namespace XFile
             // missing or bad id becomes 0.
             if( webResponse.Headers["Error"] != null )
             {
-                string error = this.EncodingFromBase64( webResponse.Headers["Error"] );
+                string serverError = this.EncodingFromBase64( webResponse.Headers["Error"] );
                 int exceptionTypeId = IntParse( webResponse.Headers["ExceptionId"] );
                 webResponse.Close();
-                throw new XFileException( error, UploadError.Server, exceptionTypeId );   
+                throw new XFileException( serverError, UploadError.Server, exceptionTypeId );   
             }
 
             // Without an Error header, every header and the raw body are put into the exception
@@ -342,16 +338,16 @@ namespace XFile
             StreamReader reader = new StreamReader( netStream, System.Text.Encoding.ASCII );
             string body = reader.ReadToEnd();
 
-            string error2 = "Incorrect responce from server: " + Environment.NewLine;
+            string error = "Incorrect responce from server: " + Environment.NewLine;
             foreach( string key in webResponse.Headers.Keys )
             {
-                error2 += key + ": " + webResponse.Headers[key] + Environment.NewLine;
+                error += key + ": " + webResponse.Headers[key] + Environment.NewLine;
             }
             
-            error2 += body;
+            error += body;
 
             webResponse.Close();
-            throw new ApplicationException( error2 );
+            throw new ApplicationException( error );
         }
     }
 }
