@@ -26,8 +26,7 @@ namespace XFile
         public static string GetGUID()
         {
             string guid = string.Empty;
-            bool bSuccess = LoadFromRegistry( out guid );
-            if( bSuccess )
+            if( LoadFromRegistry( out guid ) )
             {
                 return guid;
             }
@@ -82,8 +81,7 @@ namespace XFile
             }
             catch( Exception ex )
             {
-                string message = "GUID detection initialization failed on the stage of geting GUID from registry";
-                SysLog.LogError( ex, message );
+                SysLog.LogError( ex, "GUID detection initialization failed on the stage of geting GUID from registry" );
                 return false;
             }
         }
@@ -108,8 +106,7 @@ namespace XFile
             }
             catch( Exception ex )
             {
-                string message = "GUID detection initialization failed on the stage of saving GUID into registry";
-                SysLog.LogError( ex, message );
+                SysLog.LogError( ex, "GUID detection initialization failed on the stage of saving GUID into registry" );
                 throw;
             }
         }

@@ -55,14 +55,12 @@ namespace XFile
             {
                 if ( _server != null && _server.Trim().Length != 0 && _port > 0 )
                 {
-                    IWebProxy proxy;
-                    proxy = new WebProxy(_server.Trim(), _port);
+                    IWebProxy proxy = new WebProxy(_server.Trim(), _port);
 
                     // A null or empty user name means no credentials.
                     if( _user != null && _user.Length != 0 )
                     {
-                        NetworkCredential credentials = new NetworkCredential( _user, _password );
-                        proxy.Credentials = credentials;
+                        proxy.Credentials = new NetworkCredential( _user, _password );
                     }
 
                     return proxy;

@@ -265,8 +265,7 @@ namespace XFile
 				lock (this)
 				{
 					// create upload thread
-					ThreadStart uploadThreadStart = new ThreadStart(UploadThread);
-					_uploadThread = new Thread(uploadThreadStart);
+					_uploadThread = new Thread(new ThreadStart(UploadThread));
 					// start uploading
 					_uploadThread.Start();
 				}
