@@ -11,8 +11,8 @@ using Microsoft.Win32;
 namespace LanriVo
 {
 	/// <summary>
-	///  ласс системного лога.
-	///  позволяет сохранить лог в log-файл дл€ последующего анализа
+	/// Класс системного лога.
+	///  позволяет сохранить лог в log-файл для последующего анализа
 	/// </summary>
 	public sealed class SysLog
 	{
@@ -64,7 +64,7 @@ namespace LanriVo
         {
             string partPath = Services.VALSAFENApplicationPath + "\\";
 
-            // √енерим им€ $AppName_yyyyMMdd_hh-mm-ss.log
+            // Генерим имя $AppName_yyyyMMdd_hh-mm-ss.log
             string appName = System.Windows.Forms.Application.ProductName;
             // "T" gives the culture's long time pattern; colons become dashes so it fits in a file
             // name, e.g. 14:05:09 gives 2024-01-31_14-05-09.
@@ -86,7 +86,7 @@ namespace LanriVo
                 partPath = partPath + appName + "_";
             }
 
-            // —троим им€ trace- файла $AppPath\$AppName.trace.config 
+            // Строим имя trace- файла $AppPath\$AppName.trace.config 
             _TraceConfigPath = partPath + "trace.config";
             
             // трэйсим пока в 1 файл, под именем : $AppName_yyyyMMdd_hh-mm-ss.log
@@ -114,7 +114,7 @@ namespace LanriVo
             // error goes to LogError, which then shows a message box.
             string partPath = logFolder + "\\" + logFileName + "_";
 
-            // Cтроим им€ trace- файла $AppPath\$AppName.trace.config 
+            // Строим имя trace- файла $AppPath\$AppName.trace.config 
             _TraceConfigPath = partPath + "trace.config";
 
             // A new time stamp is taken for each call, so each call starts a new log file name.
@@ -128,7 +128,7 @@ namespace LanriVo
         }
 
         /// <summary>
-        /// Список версий дл# каждого дополнительного*.dll файла
+        /// Список версий для каждого дополнительного*.dll файла
         /// </summary>
         /// <param name="dirName"></param>
         /// <returns></returns>
@@ -243,8 +243,7 @@ namespace LanriVo
                     sb.Append(" ");
                     sb.Append(item.ToString());
 
-                    bool isDefined = Attribute.IsDefined(item, typeof(AssemblyFileVersionAttribute));
-                    if (isDefined)
+                    if (Attribute.IsDefined(item, typeof(AssemblyFileVersionAttribute)))
                     {
                         AssemblyFileVersionAttribute vAttr =
                                         (AssemblyFileVersionAttribute)Attribute.GetCustomAttribute(item,
