@@ -81,8 +81,7 @@ namespace LanriVo
             {
                 try
                 {
-                    RegistryKey local_machine = Microsoft.Win32.Registry.LocalMachine;
-                    RegistryKey valsafenKey = local_machine.OpenSubKey("SOFTWARE\\VALSAFEN");
+                    RegistryKey valsafenKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\VALSAFEN");
                     // A missing SOFTWARE\VALSAFEN key makes OpenSubKey return null, so this line
                     // throws NullReferenceException, which the last catch turns into an empty
                     // string.
